@@ -1,0 +1,43 @@
+using Velverix.MediaSync.WpfClient40.Code;
+using WpfClientDB;
+using WpfClientDB.Entities;
+
+namespace Velverix.MediaSync.WpfClient.Code
+{
+    /// <summary>
+    /// Playlist that plays a single message layer's media.
+    /// </summary>
+    class DelayPlaylist :  MessageLayerEntity
+    {
+        /// <summary>
+        /// Copies only the schedule fields and the media of the message layer. Other fields keep
+        /// their defaults, so ValidateDate sees only these values.
+        /// </summary>
+        public DelayPlaylist(MessageLayerEntity messageLayer)
+        {
+            MediaEntity = messageLayer.MediaEntity;
+            StartDate = messageLayer.StartDate;
+            EndDate = messageLayer.EndDate;
+            StartTime = messageLayer.StartTime;
+            EndTime = messageLayer.EndTime;
+            HowOftenMinutes = messageLayer.HowOftenMinutes;
+            StartStopDays = messageLayer.StartStopDays;
+        }
+
+        /// <summary>
+        /// Returns the single media while the schedule allows it, otherwise null. File existence is
+        /// not checked here.
+        /// </summary>
+        public MediaEntity NextTrack()
+        {
+            bool CanReadMessage = this.ValidateDate();
+            if (CanReadMessage)
+            {
+                return MediaEntity;
+            }
+
+            return null;
+        }
+    }
+
+}
