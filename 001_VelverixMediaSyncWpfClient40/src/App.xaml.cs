@@ -1,4 +1,5 @@
 using Velverix.MediaSync.WpfClient40.Code;
+using Velverix.MediaSync.WpfClient40.Database;
 using Velverix.MediaSync.WpfClient40.Version;
 using log4net;
 using Microsoft.Win32;
@@ -10,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using WpfClientDB;
 
 namespace Velverix.MediaSync.WpfClient40
 {
@@ -30,7 +32,7 @@ namespace Velverix.MediaSync.WpfClient40
 
         void Application_Startup(object sender, StartupEventArgs e)
         {
-
+            log4net.Config.XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()));
             // Registered first so that failures in the later startup steps are logged.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             // Points |DataDirectory| in connection strings at the roaming application data folder.
@@ -59,6 +61,10 @@ namespace Velverix.MediaSync.WpfClient40
 
         private void InitializeDatabase()
         {
+            using (var context = new MediaSyncDbContext())
+            {
+                new SqliteChangesInitializer(context).InitializeDatabase();
+            }
         }
 
         /// <summary>

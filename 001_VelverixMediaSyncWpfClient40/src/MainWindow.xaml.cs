@@ -21,6 +21,7 @@ using Velverix.MediaSync.WpfClient40.Views;
 using log4net;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
+using WpfClientDB.Entities;
 
 namespace Velverix.MediaSync.WpfClient40 {
     /// <summary>

@@ -8,10 +8,11 @@ using WpfClientDB.Entities;
 using System.Windows.Media;
 using System.Security.Cryptography;
 using System.IO;
-using MediaPlayer = Velverix.MediaSync.WpfClient40.Player.MediaPlayer;
 
 namespace Velverix.MediaSync.WpfClient40.Code
 {
+    using MediaPlayer = Velverix.MediaSync.WpfClient40.Player.MediaPlayer;
+
     /// <summary>
     /// Drives one main player and at most one announcement player, fading songs in and out and
     /// pausing the song while an announcement plays.

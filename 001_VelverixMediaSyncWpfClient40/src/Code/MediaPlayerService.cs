@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Windows.Media;
 using WpfClientDB.Entities;
 using System.Linq;
-using Velverix.MediaSync.WpfClient40.Controls;
 using Velverix.MediaSync.WpfClient40.Player;
 using System.IO;
 using System.Security.Cryptography;

@@ -309,5 +309,23 @@ namespace Velverix.MediaSync.WpfClient40.Code
             timer.Interval = timespan;
             timer.Start();
         }
+
+        /// <summary>
+        /// Compares by position, so callers sort both lists first when only membership matters.
+        /// Lists of different length never match; two nulls match, a null and a list do not.
+        /// </summary>
+        public static bool SameItemsSameOrder(this List<long> first, List<long> second)
+        {
+            if (first == null || second == null) return first == second;
+
+            if (first.Count != second.Count) return false;
+
+            for (int i = 0; i < first.Count; i++)
+            {
+                if (first[i] != second[i]) return false;
+            }
+
+            return true;
+        }
     }
 }

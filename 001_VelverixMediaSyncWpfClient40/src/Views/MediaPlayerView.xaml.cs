@@ -16,7 +16,6 @@ using Velverix.MediaSync.WpfClient40.Code;
 using WpfClientDB.Entities;
 using Velverix.MediaSync.WpfClient40.ViewModels;
 using Velverix.MediaSync.WpfClient40.Database;
-using Velverix.MediaSync.WpfClient40.Database.DaoRepository;
 
 namespace Velverix.MediaSync.WpfClient40.Views
 {

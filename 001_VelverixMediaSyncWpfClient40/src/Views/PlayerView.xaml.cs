@@ -18,7 +18,6 @@ using System.Windows.Threading;
 using Velverix.MediaSync.WpfClient40.Properties;
 using System.Threading.Tasks;
 using WpfClientDB.Entities;
-using WpfClientDB.Services;
 using System.Collections.Generic;
 using NAudio.Wave;
 

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Velverix.MediaSync.WpfClient40.Properties;
 using WpfClientDB.Entities;
-using WpfClientDB.Services;
 using System.Collections.Generic;
 
 namespace Velverix.MediaSync.WpfClient40.Views
@@ -90,6 +89,8 @@ namespace Velverix.MediaSync.WpfClient40.Views
                 // post runs on a pool thread and is not awaited.
                 if (oldId != Settings.Default.DefaultPlaylistId) // testovani jestli doslo ke zmene playlistId 
                 {
+                    Settings.Default.PlaylistEditDate = System.DateTime.Now;
+                    Settings.Default.Save();
                     Log.Debug("Posting playlsit...");
                     
                     MainWindow mainWindow = (MainWindow)Application.Current.MainWindow;

@@ -10,12 +10,14 @@ namespace Velverix.MediaSync.WpfClient.Code
     class DelayPlaylist :  MessageLayerEntity
     {
         /// <summary>
-        /// Copies only the schedule fields and the media of the message layer. Other fields keep
-        /// their defaults, so ValidateDate sees only these values.
+        /// Copies the schedule fields, the once-only flag and the media of the message layer, so
+        /// ValidateDate checks them all.
         /// </summary>
         public DelayPlaylist(MessageLayerEntity messageLayer)
         {
             MediaEntity = messageLayer.MediaEntity;
+            MediaId = messageLayer.MediaId;
+            OncePlay = messageLayer.OncePlay;
             StartDate = messageLayer.StartDate;
             EndDate = messageLayer.EndDate;
             StartTime = messageLayer.StartTime;

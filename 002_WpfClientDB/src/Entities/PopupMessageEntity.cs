@@ -1,0 +1,7 @@
+namespace WpfClientDB.Entities
+{
+    public class PopupMessageEntity
+    {
+        public long Id { get; set; }
+    }
+}
