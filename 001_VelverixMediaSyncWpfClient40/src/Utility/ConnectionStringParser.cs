@@ -24,7 +24,7 @@ namespace Velverix.MediaSync.WpfClient40.Utility
             if (dataSource.StartsWith(DataDirectory, StringComparison.OrdinalIgnoreCase))
             {
                 string directory = AppDomain.CurrentDomain.GetData("DataDirectory") as string ?? AppDomain.CurrentDomain.BaseDirectory;
-                string fileName = dataSource.Substring(DataDirectory.Length).TrimStart('\\', '/');
+                string fileName = dataSource.Substring(DataDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 dataSource = Path.Combine(directory, fileName);
             }
 
