@@ -143,10 +143,6 @@ namespace Velverix.MediaSync.WpfClient40 {
         /// <returns>True if a filestream could be opend</returns>
         private bool CheckDirectoryForWriteAccess(string path) {
             var testFile = path + "\\tmp";
-            PermissionSet set = new PermissionSet(PermissionState.None);
-            FileIOPermission write = new FileIOPermission(FileIOPermissionAccess.Write, testFile);
-            set.AddPermission(write);
-            if (set.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet)) {
                 try {
                     using (FileStream fs = new FileStream(testFile, FileMode.Create)) {
                         using (TextWriter writer = new StreamWriter(fs)) {
@@ -159,8 +155,6 @@ namespace Velverix.MediaSync.WpfClient40 {
                     return false;
                 } finally {
                 }
-            }
-            return false;
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 // Stand-in for the MediaSync server, for tests and tries. It answers the REST calls the WPF
 // client makes (UpdateManager, FileManager) from the state its caller gives, and records what
 // devices post. It is not the real server: no licensing, no real accounts, one account taken from
-// the state, and every device stays inactive until code calls Activate or ActivateDevices.
+// the state, and every device stays inactive until code calls ActivateDevices.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -79,17 +79,10 @@ namespace MediaSyncServer
             return port;
         }
 
-        /// <summary>Activates one registered device; the date is the ExpirationDate it is sent.</summary>
-        public void Activate(string deviceId, DateTime expirationDate)
-        {
-            lock (sync)
-            {
-                if (!devices.Contains(deviceId)) throw new ArgumentException("Unknown device " + deviceId);
-                activeUntil[deviceId] = expirationDate;
-            }
-        }
-
-        /// <summary>Activates every device of the account, including the ones registered later.</summary>
+        /// <summary>
+        /// Activates every device of the account, including the ones registered later; the date is
+        /// the ExpirationDate they are sent.
+        /// </summary>
         public void ActivateDevices(DateTime expirationDate)
         {
             lock (sync)
@@ -97,11 +90,6 @@ namespace MediaSyncServer
                 accountActivation = expirationDate;
                 devices.ForEach(d => activeUntil[d] = expirationDate);
             }
-        }
-
-        public void Deactivate(string deviceId)
-        {
-            lock (sync) activeUntil.Remove(deviceId);
         }
 
         public void Dispose()

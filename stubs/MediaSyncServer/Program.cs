@@ -39,7 +39,7 @@ namespace MediaSyncServer
                 Console.WriteLine("MediaSync stand-in (not the real server) serving " + state.Music.Count + " files from " + args[1]);
                 Console.WriteLine("CustomServerUrl: " + server.BaseUrl);
                 Console.WriteLine("Account: login \"" + state.Login + "\", password \"" + state.Password + "\", pin \"" + state.Pin + "\"");
-                Console.WriteLine("Devices registered here stay INACTIVE: only code calling Activate or ActivateDevices");
+                Console.WriteLine("Devices registered here stay INACTIVE: only code calling ActivateDevices");
                 Console.WriteLine("can activate them, so the client will report the device as not active.");
                 Console.WriteLine("Press Enter to stop.");
                 Console.ReadLine();

@@ -104,13 +104,14 @@ namespace MediaSyncServer
 
     /// <summary>
     /// DownloadHours stays null unless set: the client reads the first entry of a non-null list
-    /// without checking that there is one.
+    /// without checking that there is one. ValidationDate is on unless the caller's state turns it
+    /// off, so the client's validity check stays in force.
     /// </summary>
     public class DeviceSettings
     {
         public int FrequencyUpdate { get; set; } = 15;
         public bool UpdateHistory { get; set; }
-        public bool ValidationDate { get; set; }
+        public bool ValidationDate { get; set; } = true;
         public bool SendLogs { get; set; }
         public bool HaveStartStop { get; set; }
         public List<PlayDay> DeviceDaysPlay { get; set; } = new List<PlayDay>();

@@ -45,15 +45,18 @@ namespace MediaSync.Tests
         }
 
         [Fact]
-        public void ReplacePlaylistsLinksServerFilesAndReportsAddedOrDeletedPlaylists()
+        public void ReplacePlaylistsLinksServerFilesListsNormalOnesAndReportsAddedOrDeletedPlaylists()
         {
             using (new TestDatabase())
             {
                 DbAdapter.ReplaceMusic(Medias(1, 2, 3));
 
-                Assert.True(DbAdapter.ReplacePlaylists(new List<PlaylistJSON> { Playlist(10, 1, 2, 99), Playlist(20, 3) }));
+                var empty = Playlist(30);
+                empty.Properties = PlaylistJSON.EMPTY;
+                Assert.True(DbAdapter.ReplacePlaylists(new List<PlaylistJSON> { Playlist(10, 1, 2, 99), Playlist(20, 3), empty }));
                 Assert.Equal(new long[] { 1, 2 }, PlaylistFileIds(10));
                 Assert.Equal(new long[] { 3 }, PlaylistFileIds(20));
+                Assert.Equal(new long[] { 10, 20 }, DbAdapter.GetAllPlaylists().Select(x => x.Id).OrderBy(x => x));
 
                 var renamed = Playlist(10, 2, 3);
                 renamed.Name = "Renamed";

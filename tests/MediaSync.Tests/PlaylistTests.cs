@@ -24,7 +24,11 @@ namespace MediaSync.Tests
 
         public PlaylistTests()
         {
-            Settings.Default.DateValidation = false;
+            // What an activated device's update leaves: validation on, valid until tomorrow.
+            var cipher = new SimpleCipher();
+            Settings.Default.DateValidation = true;
+            Settings.Default.LastDate = cipher.Encrypt(DateTime.Now.AddDays(-1).Ticks.ToString());
+            Settings.Default.ValidityDate = cipher.Encrypt(DateTime.Now.AddDays(1).Ticks.ToString());
             Settings.Default.DefaultPlaylistId = 1;
             Settings.Default.PrefFilter = false;
         }
@@ -131,6 +135,17 @@ namespace MediaSync.Tests
             var tracks = Play(service, 9);
             Assert.DoesNotContain(disliked.FileId, tracks);
             Assert.Equal(3, tracks.Distinct().Count());
+        }
+
+        [Fact]
+        public void ExpiredDeviceIsRefusedBeforeAnyTrack()
+        {
+            Music(Songs(1, 2));
+            Playlist(1, 2);
+            Present(1, 2);
+            Settings.Default.ValidityDate = new SimpleCipher().Encrypt(DateTime.Now.AddMinutes(-1).Ticks.ToString());
+
+            Assert.Equal(UpdateExceptionCode.NOT_ACTIVE, Assert.Throws<UpdateException>(() => Service().GetNextTrack(false)).Code);
         }
 
         [Fact]

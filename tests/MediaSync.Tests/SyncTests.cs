@@ -142,6 +142,8 @@ namespace MediaSync.Tests
 
             Settings.Default.ValidityDate = Cipher.Encrypt(DateTime.Now.AddMinutes(-1).Ticks.ToString());
             Assert.False(UpdateManager.CheckValidity());
+            Settings.Default.ValidityDate = "";
+            Assert.False(UpdateManager.CheckValidity());
 
             Settings.Default.LastDate = Cipher.Encrypt(DateTime.Now.AddDays(1).Ticks.ToString());
             Assert.Equal(UpdateExceptionCode.TIME_BACKWARDS, Assert.Throws<UpdateException>(() => UpdateManager.CheckValidity()).Code);
@@ -199,7 +201,7 @@ namespace MediaSync.Tests
             s.Token = "";
             s.ValidityDate = "";
             s.LastDate = "";
-            s.DateValidation = false;
+            s.DateValidation = true;
             s.HashCode = 0;
             s.VideoHashCode = 0;
             s.ImageHashCode = 0;

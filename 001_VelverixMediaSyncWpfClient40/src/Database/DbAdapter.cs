@@ -709,8 +709,8 @@ namespace Velverix.MediaSync.WpfClient40.Database
         {
             using (var db = new MediaSyncDbContext())
             {
-                // Playlists whose Properties equals 0 are left out of the list.
-                var playlists = db.PlaylistEntities.Where(x => x.Properties != 0).ToList();
+                // Only normal playlists (Properties equals 0) are listed; empty ones are left out.
+                var playlists = db.PlaylistEntities.Where(x => x.Properties == 0).ToList();
                 return playlists;
             }
         }
