@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Security;
-using System.Security.Permissions;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;

@@ -16,6 +16,7 @@ namespace MediaSync.Tests
     public class PlaylistTests : IDisposable
     {
         private const long MessageId = 100;
+        private static readonly SimpleCipher Cipher = new SimpleCipher();
 
         private readonly TestDatabase database = new TestDatabase();
         private readonly string prefix = "playlist-tests-" + Guid.NewGuid().ToString("N") + "-";
@@ -25,10 +26,9 @@ namespace MediaSync.Tests
         public PlaylistTests()
         {
             // What an activated device's update leaves: validation on, valid until tomorrow.
-            var cipher = new SimpleCipher();
             Settings.Default.DateValidation = true;
-            Settings.Default.LastDate = cipher.Encrypt(DateTime.Now.AddDays(-1).Ticks.ToString());
-            Settings.Default.ValidityDate = cipher.Encrypt(DateTime.Now.AddDays(1).Ticks.ToString());
+            Settings.Default.LastDate = Cipher.Encrypt(DateTime.Now.AddDays(-1).Ticks.ToString());
+            Settings.Default.ValidityDate = Cipher.Encrypt(DateTime.Now.AddDays(1).Ticks.ToString());
             Settings.Default.DefaultPlaylistId = 1;
             Settings.Default.PrefFilter = false;
         }
@@ -143,7 +143,7 @@ namespace MediaSync.Tests
             Music(Songs(1, 2));
             Playlist(1, 2);
             Present(1, 2);
-            Settings.Default.ValidityDate = new SimpleCipher().Encrypt(DateTime.Now.AddMinutes(-1).Ticks.ToString());
+            Settings.Default.ValidityDate = Cipher.Encrypt(DateTime.Now.AddMinutes(-1).Ticks.ToString());
 
             Assert.Equal(UpdateExceptionCode.NOT_ACTIVE, Assert.Throws<UpdateException>(() => Service().GetNextTrack(false)).Code);
         }
