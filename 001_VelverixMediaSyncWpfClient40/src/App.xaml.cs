@@ -49,6 +49,8 @@ namespace Velverix.MediaSync.WpfClient40
             {
                 UpdateManager.PostSystemInfo();
             });
+            // A background thread does not keep the process alive once the window has closed.
+            updateThread.IsBackground = true;
             updateThread.Start();
         }
 
@@ -174,9 +176,9 @@ namespace Velverix.MediaSync.WpfClient40
             foreach (string arg in args)
             {
                 var match = regex.Match(arg);
-                if (match.Success)
+                // A number beyond the int range is ignored.
+                if (match.Success && int.TryParse(match.Groups[1].Value, out int version))
                 {
-                    var version = int.Parse(match.Groups[1].Value);
                     WpfClient40.Properties.Settings.Default.SoundDeviceVersion = version;
                     WpfClient40.Properties.Settings.Default.Save();
                 }

@@ -128,7 +128,7 @@ namespace Velverix.MediaSync.WpfClient40 {
                 var dialog = new System.Windows.Forms.FolderBrowserDialog();
                 dialog.SelectedPath = Settings.Default.MediaPath;
                 dialog.Description = Localization.PickDirectory;
-                dialog.ShowDialog();
+                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) break;
                 Settings.Default.MediaPath = dialog.SelectedPath;
                 Settings.Default.Save();
             }          

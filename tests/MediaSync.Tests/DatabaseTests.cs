@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Velverix.MediaSync.WpfClient40.Code;
 using Velverix.MediaSync.WpfClient40.Database;
 using Velverix.MediaSync.WpfClient40.Models;
 using Velverix.MediaSync.WpfClient40.Properties;
@@ -13,7 +14,7 @@ namespace MediaSync.Tests
     public class DatabaseTests
     {
         [Fact]
-        public void NewDatabaseRecordsEveryMigrationOnce()
+        public void NewDatabaseRecordsEveryMigrationOnceAndResumesAfterAnEmptyHistory()
         {
             using (var database = new TestDatabase())
             using (var context = new MediaSyncDbContext())
@@ -21,6 +22,12 @@ namespace MediaSync.Tests
                 Assert.Equal(new long[] { 1, 2, 3, 4 }, context.SchemaInfoEntities.Select(x => x.Version).ToArray());
                 new SqliteChangesInitializer(context).InitializeDatabase();
                 Assert.Equal(4, context.SchemaInfoEntities.Count());
+
+                // A start stopped between a script and its history row leaves the history empty.
+                context.SchemaInfoEntities.RemoveRange(context.SchemaInfoEntities);
+                context.SaveChanges();
+                new SqliteChangesInitializer(context).InitializeDatabase();
+                Assert.Equal(new long[] { 1, 2, 3, 4 }, context.SchemaInfoEntities.Select(x => x.Version).ToArray());
             }
         }
 
@@ -85,6 +92,10 @@ namespace MediaSync.Tests
                     Assert.True(DbAdapter.CheckSchedule(NewSchedule(new List<long> { 1, 2 }, 30)));
                     Assert.False(DbAdapter.CheckSchedule(NewSchedule(new List<long> { 1 }, 30)));
                     Assert.False(DbAdapter.CheckSchedule(NewSchedule(new List<long> { 1, 2 }, 45)));
+
+                    var layers = new List<MediaLayerEntity> { new MediaLayerEntity { Id = 1 }, new MediaLayerEntity { Id = 2 } };
+                    Assert.True(layers.Changed(new List<MediaLayerEntity> { new MediaLayerEntity { Id = 2 }, new MediaLayerEntity { Id = 1 } }));
+                    Assert.False(layers.Changed(new List<MediaLayerEntity> { new MediaLayerEntity { Id = 1 } }));
                 }
             }
             finally
@@ -194,6 +205,19 @@ namespace MediaSync.Tests
                 Assert.Equal(5, slideshow.Interval);
                 Assert.Equal(new[] { "600", "601" }, slideshow.SlideshowsImagesLayerEntities.Select(x => x.MediaEntity.FileName).OrderBy(x => x));
 
+                Assert.Equal(new[] { "first", "second" }, DbAdapter.GetRssLayerEntities().Select(x => x.Text));
+
+                // A schedule whose video list is missing is refused whole: the stored one stays.
+                DbAdapter.ReplaceVideoSchedule(new VideoScheduleJSON
+                {
+                    items = new VideoScheduleJSON.ItemsJSON
+                    {
+                        slideshows = new List<VideoScheduleJSON.SlideshowJSON>(),
+                        rss = new List<VideoScheduleJSON.RssJSON>()
+                    }
+                });
+                Assert.Equal(2, DbAdapter.GetVideoLayerEntities().Count);
+                Assert.Single(DbAdapter.GetSlideshowsLayerEntities());
                 Assert.Equal(new[] { "first", "second" }, DbAdapter.GetRssLayerEntities().Select(x => x.Text));
             }
         }

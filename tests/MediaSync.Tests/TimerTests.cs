@@ -44,7 +44,7 @@ namespace MediaSync.Tests
         }
 
         [Fact]
-        public void VolumeTimerStaysDisabledWithNoLayerLeftThisWeek()
+        public void VolumeTimerTakesTodaysPassedLayerAWeekAheadAndStaysOffWithNone()
         {
             using (new TestDatabase())
             {
@@ -54,7 +54,7 @@ namespace MediaSync.Tests
                 {
                     new VolumeLayerEntity { DayOfWeek = (int)DateTime.Now.DayOfWeek, StartTime = 0, Volume = 3 }
                 });
-                Assert.False(new VolumeTimer().Enabled);
+                Assert.True(new VolumeTimer().Enabled);
             }
         }
     }

@@ -161,15 +161,15 @@ namespace Velverix.MediaSync.WpfClient40.Code
             {
                 // Stops ticks so no announcement is started while the outgoing track fades.
                 clock.IsEnabled = false;
-                // Peeks without advancing, so PlayNextTrack below still takes the same track; a
-                // null from the listener throws here.
+                // Peeks without advancing, so PlayNextTrack below still takes the same track; with
+                // no next track this player just completes.
                 MediaEntity nextTrack = listener.GetNextTrack(true);
                 // Unsubscribed so this fade-out is not taken as the start of an announcement.
                 mp.FadedOut -= mp_FadedOut;
                 mp.FadeOut();
                 // Only a following song starts now and overlaps the fade; anything else waits for
                 // this player's Completed event.
-                if (nextTrack.MediaType == MediaType.SONG) // prepare!
+                if (nextTrack != null && nextTrack.MediaType == MediaType.SONG) // prepare!
                 {
                     PlayNextTrack();
                 }
@@ -376,9 +376,9 @@ namespace Velverix.MediaSync.WpfClient40.Code
         public void Announce(MediaEntity message)
         {
             Log.Debug("announce: " + message.FileName);
-            // Announcements are accepted only during playlist playback; one arriving
-            // mid-announcement is dropped.
-            if (state == FadingMediaPlayerState.PLAYLIST)
+            // Announcements are accepted only during playlist playback with a main player; one
+            // arriving mid-announcement is dropped.
+            if (state == FadingMediaPlayerState.PLAYLIST && mainPlayer != null)
             {
                 clock.IsEnabled = false;
                 mainPlayer.AwaitingAnnouncement = message;

@@ -61,7 +61,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
 			var url = VersionInfo.HostUrl + "/update?token=" + token + "&filename=" + media.FileName;
 
-			WebClient webClient = new WebClient();
+			using WebClient webClient = new WebClient();
 
 			if(!string.IsNullOrEmpty(Settings.Default.ProxyServer) && !string.IsNullOrEmpty(Settings.Default.ProxyPort))
             {
@@ -224,9 +224,8 @@ namespace Velverix.MediaSync.WpfClient40.Code
 		}
 		public bool IsEnoughSpace()
 		{
-			// Free space is measured on the drive of the current directory, which may not be the
-			// drive holding MediaPath.
-			string dir = Environment.CurrentDirectory;
+			// Free space is measured on the drive holding MediaPath, where the files are written.
+			string dir = MediaPath;
 
 			long available = GetTotalFreeSpace(dir);
 

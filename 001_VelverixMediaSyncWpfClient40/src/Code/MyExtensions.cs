@@ -176,16 +176,19 @@ namespace Velverix.MediaSync.WpfClient40.Code
             return FileManager.MediaPath + @"\" + fileName;
         }
 
+        /// <summary>
+        /// Compares the layer Ids in any order. Returns true when nothing changed.
+        /// </summary>
         public static bool Changed(this List<MediaLayerEntity> list, List<MediaLayerEntity> other)
         {
             var items1 = list.Select(it => it.Id).ToList();
 
-            var items2 = list.Select(it => it.Id).ToList();
+            var items2 = other.Select(it => it.Id).ToList();
 
             items1.Sort();
             items2.Sort();
 
-            return items1.Equals(items2);
+            return items1.SameItemsSameOrder(items2);
         }
 
         public static string GetMd5Hash(this byte[] bytes)

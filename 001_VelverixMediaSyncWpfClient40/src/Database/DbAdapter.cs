@@ -10,11 +10,15 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using WpfClientDB;
 using Velverix.MediaSync.WpfClient40.Code;
+using log4net;
+using System.Reflection;
 
 namespace Velverix.MediaSync.WpfClient40.Database
 {
     internal static class DbAdapter
     {
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         #region Medias
 
         /// <summary>
@@ -457,8 +461,8 @@ namespace Velverix.MediaSync.WpfClient40.Database
 
         /// <summary>
         /// Each layer kind is cleared and then re-inserted, and every insert calls SaveChanges on
-        /// its own. An exception part way through is swallowed, which can leave the schedule partly
-        /// replaced.
+        /// its own, all in one transaction. An exception part way through is logged and rolls the
+        /// whole replacement back, so the previous schedule stays.
         /// </summary>
         public static void ReplaceVideoSchedule(VideoScheduleJSON videoSchedule)
         {
@@ -472,6 +476,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
                     var videoLayers = videoSchedule.items.video;
 
                     using (var db = new MediaSyncDbContext())
+                    using (var transaction = db.Database.BeginTransaction())
                     {
                         RemoveAllRssLayers(db);
                         foreach (var x in rssLayers)
@@ -515,11 +520,13 @@ namespace Velverix.MediaSync.WpfClient40.Database
                             };
                             InsertVideoLayer(video, db);
                         }
+                        transaction.Commit();
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error("Replacing the video schedule failed", e);
             }
         }
 

@@ -45,10 +45,11 @@ namespace Velverix.MediaSync.WpfClient40.Database
             }
             else
             {
-                // Assumes the last row returned is the highest version; if the table is empty this
-                // returns null and the next line throws.
+                // Assumes the last row returned is the highest version. An empty table, left by a
+                // stop before the first history row was saved, starts again from version 0; the
+                // scripts skip the tables and indexes that already exist.
                 WpfClientDB.Entities.SchemaInfoEntity entity = GetLastHistoryRecord();
-                oldVersion = entity.Version;
+                oldVersion = entity != null ? entity.Version : 0;
             }
 
             long newVersion = oldVersion;

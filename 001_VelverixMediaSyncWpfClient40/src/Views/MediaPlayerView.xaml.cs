@@ -33,7 +33,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
         private DoubleAnimation _doubleAnimation;
         private List<RssLayerEntity> _messages;
         private List<Media> _files;
-        private Stack<Media> _filesStack = new Stack<Media>();
+        private Queue<Media> _filesStack = new Queue<Media>();
         private List<Media> _slideshowsEntitiesToRepeatOnInterval =
             new List<Media>();
         private List<Media> _videoEntitiesToRepeatOnInterval;
@@ -234,7 +234,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
                         Id = imageEntity.Id
                     };
 
-                    // Images of slideshows with no Order play only from the interval stack, never
+                    // Images of slideshows with no Order play only from the interval queue, never
                     // in the loop.
                     if (!item.Order.HasValue)
                     {
@@ -291,16 +291,17 @@ namespace Velverix.MediaSync.WpfClient40.Views
         #region Timer
         private void TimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // The timer ticks every second on a worker thread. A minute counts only when the whole
-            // seconds on the stopwatch reach an exact multiple of 60, so 60 s is minute 1 and 120
-            // s is minute 2. The stopwatch is paused while interval items play, so `_minutes`
-            // measures time spent in the ordered loop only.
+            // The timer ticks every second on a worker thread. A minute counts once the whole
+            // minutes on the stopwatch pass the count so far, so 60 s is minute 1 even when a late
+            // tick reads 61 s. The stopwatch is paused while interval items play, so `_minutes`
+            // measures time spent in the ordered loop only. The lists and the queue belong to the
+            // UI thread, so the minute's work runs there.
             var sec = _stopWatch.ElapsedMilliseconds / 1000;
 
-            if (sec > 0 && sec % 60 == 0)
+            if (sec / 60 > _minutes)
             {
                 _minutes++;
-                MinuteElapsed();
+                Dispatcher.BeginInvoke(new Action(MinuteElapsed));
             }
         }
 
@@ -317,11 +318,11 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
                 if (minutesReminder == 0)
                 {
-                    // Matching on Id keeps at most one pending copy of each item on the stack,
-                    // even if its interval comes round again before it plays.
-                    if (!_filesStack.Any(x => x.Id == video.Id))
+                    // Matching on Id and file keeps at most one pending copy of each item in the
+                    // queue, even if its interval comes round again before it plays.
+                    if (!_filesStack.Any(x => x.Id == video.Id && x.Url == video.Url))
                     {
-                        _filesStack.Push(video);
+                        _filesStack.Enqueue(video);
                     }
                 }
             }
@@ -332,9 +333,9 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
                 if (minutesReminder == 0)
                 {
-                    if (!_filesStack.Any(x => x.Id == slideshow.Id))
+                    if (!_filesStack.Any(x => x.Id == slideshow.Id && x.Url == slideshow.Url))
                     {
-                        _filesStack.Push(slideshow);
+                        _filesStack.Enqueue(slideshow);
                     }
                 }
             }
@@ -414,19 +415,27 @@ namespace Velverix.MediaSync.WpfClient40.Views
         }
 
         /// <summary>
-        /// pop from stack if it is not empty
+        /// take from the queue if it is not empty
         /// otherwise take next from the list
         /// </summary>
         private void PlayNextMedia()
         {
-            // exclude missing files
-            while (!File.Exists(_files[_mediaIndex].Url))
+            // exclude missing files; with none of the list's files on disk the window closes
+            int missingFiles = 0;
+            while (missingFiles < _files.Count && !File.Exists(_files[_mediaIndex].Url))
             {
+                missingFiles++;
                 _mediaIndex++;
                 if (_mediaIndex >= _files.Count)
                 {
                     _mediaIndex = 0;
                 }
+            }
+
+            if (missingFiles == _files.Count)
+            {
+                CloseWindow();
+                return;
             }
 
             // Queued interval items always play before the next list item. The timer and stopwatch
@@ -437,7 +446,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
                 _timer.Stop();
                 _stopWatch.Stop();
 
-                var media = _filesStack.Pop();
+                var media = _filesStack.Dequeue();
 
                 // check if exuits
                 if (File.Exists(media.Url))

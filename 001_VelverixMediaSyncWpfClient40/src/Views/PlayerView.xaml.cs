@@ -81,7 +81,9 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
         private void UpdateManager_VideoMediaDownloaded(object sender, EventArgs e)
         {
-            Application.Current.Dispatcher.Invoke(() =>
+            // Queued, not waited for: updateVideo may open the modal video window, and the
+            // update thread that raised this must go on meanwhile.
+            Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 updateVideo();
             });            

@@ -23,14 +23,15 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
         public PlaylistView()
         {
-            // Any failure while loading playlists is swallowed, which can leave the list empty.
+            // Any failure while loading playlists is logged, and the list can be left empty.
             try
             {
                 InitializeComponent();
                 UpdatePlaylists();
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                Log.Error("Loading playlists failed", e);
             }
         }
 

@@ -202,7 +202,7 @@ namespace WpfClientDB.Migrations
                 c => new
                     {
                         Id = c.Int(nullable: false, identity: true),
-                        SlideshowsLayerEntityId = c.Long(),
+                        SlideshowsLayerEntityId = c.Int(),
                         Resource = c.Int(nullable: false),
                     })
                 .PrimaryKey(t => t.Id)

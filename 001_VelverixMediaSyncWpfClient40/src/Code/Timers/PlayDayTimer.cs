@@ -107,7 +107,8 @@ namespace Velverix.MediaSync.WpfClient40.Code.Timers
 
         /// <summary>
         /// Next event today is the start if it is still ahead, otherwise the stop if that is still
-        /// ahead; after that it is the next stored day's start within six days.
+        /// ahead; after that it is the next stored day's start within seven days, so a schedule of
+        /// one weekday starts again a week later.
         /// </summary>
         private void CheckNextEvent()
         {
@@ -141,7 +142,7 @@ namespace Velverix.MediaSync.WpfClient40.Code.Timers
                 {
                     // Only start events are scheduled on later days, since the stop follows from
                     // the recheck after that start fires.
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < 7; i++)
                     {
                         dayOfWeek = dayOfWeek.NextDay();
                         now = now.AddDays(1);

@@ -52,7 +52,7 @@ namespace Velverix.MediaSync.WpfClient40.Code.Timers
 
         /// <summary>
         /// Finds the earliest layer at or after the current time today; failing that, the earliest
-        /// layer on the next six days. Leaves Enabled false when none exists.
+        /// layer on the next seven days. Leaves Enabled false when none exists.
         /// </summary>
         private void CheckNextEvent()
         {
@@ -73,10 +73,9 @@ namespace Velverix.MediaSync.WpfClient40.Code.Timers
                 }
                 else
                 {
-                    // Six steps cover the rest of the week; today's earlier layers are not
-                    // searched a week ahead, so a schedule that only has today's past layers
-                    // yields no event.
-                    for (int i = 0; i < 6; i++)
+                    // Seven steps cover the rest of the week and today's weekday a week ahead,
+                    // so a schedule that only has today's past layers applies them next week.
+                    for (int i = 0; i < 7; i++)
                     {
                         dayOfWeek = dayOfWeek.NextDay();
                         now = now.AddDays(1);
