@@ -116,14 +116,14 @@ namespace MediaSync.Tests
                     Settings.Default.PostHistory = true;
                     DbAdapter.InsertHistory(new HistoryEntity { Date = 1000, FileId = 1 });
 
-                    var notSent = DbAdapter.GetNotSentHistries();
+                    var notSent = DbAdapter.GetNotSentHistories();
                     Assert.Equal(1000, Assert.Single(notSent).Date);
                     DbAdapter.SetSentHistory(notSent);
-                    Assert.Empty(DbAdapter.GetNotSentHistries());
+                    Assert.Empty(DbAdapter.GetNotSentHistories());
 
                     Settings.Default.PostHistory = false;
                     DbAdapter.InsertHistory(new HistoryEntity { Date = 2000, FileId = 1 });
-                    Assert.Empty(DbAdapter.GetNotSentHistries());
+                    Assert.Empty(DbAdapter.GetNotSentHistories());
                     using (var context = new MediaSyncDbContext())
                     {
                         Assert.Equal(1, context.HistoryEntities.Single(x => x.Date == 2000).Sent);

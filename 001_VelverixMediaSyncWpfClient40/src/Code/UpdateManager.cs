@@ -404,7 +404,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
                 Log.Debug($"Downloaded {mediaUpdated + messageUpdated}/{update.MediaList.Count + update.MessageList.Count}");
             }
 
-            List<HistoryEntity> unsentHistory = DbAdapter.GetNotSentHistries();
+            List<HistoryEntity> unsentHistory = DbAdapter.GetNotSentHistories();
 
             Log.Debug("UpdateTask: done");
 

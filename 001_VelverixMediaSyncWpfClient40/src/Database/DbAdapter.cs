@@ -4,11 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data.Entity;
-using MahApps.Metro.Controls;
 using Velverix.MediaSync.WpfClient40.Models;
-using System.Collections.Generic;
-using System.Data.Entity;
-using WpfClientDB;
 using Velverix.MediaSync.WpfClient40.Code;
 using log4net;
 using System.Reflection;
@@ -71,7 +67,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
                 // Duplicate FileIds in the incoming list are collapsed to the first occurrence.
                 // Without this, two entries with the same FileId would both be added or both
                 // overwrite the same row, and the key would collide on save.
-                medias = medias.GroupBy(customer => customer.FileId).Select(group => group.First()).ToList();
+                medias = medias.GroupBy(it => it.FileId).Select(group => group.First()).ToList();
 
                 var mediaIds = medias.Select(x => x.FileId);
                 var dbMedias = db.MediaEntities.Where(x => mediaIds.Contains(x.FileId)).ToList();
@@ -94,14 +90,14 @@ namespace Velverix.MediaSync.WpfClient40.Database
                     // duplicated.
                     media.MediaType = mediaType; //korekta typu w bazie w przypadku zdublowania id
 
-                    var db2 = dbMedias.FirstOrDefault(x => x.FileId == media.FileId);
-                    if (db2 != null)
+                    var dbMedia = dbMedias.FirstOrDefault(x => x.FileId == media.FileId);
+                    if (dbMedia != null)
                     {
-                        media.IsFavourite = db2.IsFavourite;
+                        media.IsFavourite = dbMedia.IsFavourite;
                         // SetValues copies every scalar from the incoming object onto the tracked
                         // row. IsFavourite is copied back onto the incoming object first, so the
                         // local favourite flag survives the server refresh.
-                        db.Entry(db2).CurrentValues.SetValues(media);
+                        db.Entry(dbMedia).CurrentValues.SetValues(media);
                     }
                     else
                     {
@@ -198,7 +194,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
 
         private static void InsertMediaLayer(MediaLayerJSON mediaLayer, MediaSyncDbContext db)
         {
-            var layerEntity = mediaLayer.GetEntity(db);
+            mediaLayer.GetEntity(db);
         }
 
         private static void RemoveAllMediaLayers(MediaSyncDbContext db)
@@ -253,7 +249,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
             }
         }
 
-        public static List<MediaLayerEntity> GetMediaLayerEntites()
+        public static List<MediaLayerEntity> GetMediaLayerEntities()
         {
             using (var db = new MediaSyncDbContext())
             {
@@ -398,7 +394,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
 
         private static void InsertMessageLayer(MessageLayerJSON messageLayer, MediaSyncDbContext db)
         {
-            var layerEntity = messageLayer.GetEntity(db);
+            messageLayer.GetEntity(db);
         }
 
         private static void RemoveAllMessageLayers(MediaSyncDbContext db)
@@ -417,9 +413,9 @@ namespace Velverix.MediaSync.WpfClient40.Database
 
         private static List<MessageLayerJSON> GetMessageLayers(MediaSyncDbContext db)
         {
-            var mediaLayerEntities = db.MessageLayerEntities.ToList();
-            var layers = new List<MessageLayerJSON>(mediaLayerEntities.Count);
-            foreach (var entity in mediaLayerEntities)
+            var messageLayerEntities = db.MessageLayerEntities.ToList();
+            var layers = new List<MessageLayerJSON>(messageLayerEntities.Count);
+            foreach (var entity in messageLayerEntities)
             {
                 layers.Add(new MessageLayerJSON(entity));
             }
@@ -427,20 +423,20 @@ namespace Velverix.MediaSync.WpfClient40.Database
             return layers;
         }
 
-        public static List<MessageLayerEntity> GetMessageLayerEntites()
+        public static List<MessageLayerEntity> GetMessageLayerEntities()
         {
             using (var db = new MediaSyncDbContext())
             {
-                var layerEntites = db.MessageLayerEntities.ToList();
+                var layerEntities = db.MessageLayerEntities.ToList();
                 //load nav properties
-                foreach (var messageLayerEntity in layerEntites)
+                foreach (var messageLayerEntity in layerEntities)
                 {
                     // This reads the navigation property while the context is still open, so it is
                     // loaded before the context is disposed. Touching it after the using block
                     // would not load it.
                     var x = messageLayerEntity.MediaEntity;
                 }
-                return layerEntites;
+                return layerEntities;
             }
         }
 
@@ -607,7 +603,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
             }
         }
 
-        public static List<HistoryEntity> GetNotSentHistries()
+        public static List<HistoryEntity> GetNotSentHistories()
         {
             using (var db = new MediaSyncDbContext())
             {
@@ -716,8 +712,8 @@ namespace Velverix.MediaSync.WpfClient40.Database
         {
             using (var db = new MediaSyncDbContext())
             {
-                // Only normal playlists (Properties equals 0) are listed; empty ones are left out.
-                var playlists = db.PlaylistEntities.Where(x => x.Properties == 0).ToList();
+                // Only normal playlists are listed; empty ones are left out.
+                var playlists = db.PlaylistEntities.Where(x => x.Properties == PlaylistJSON.NORMAL).ToList();
                 return playlists;
             }
         }
@@ -889,10 +885,10 @@ namespace Velverix.MediaSync.WpfClient40.Database
             {
                 foreach (var climate in musicClimates)
                 {
-                    var db2 = db.MusicClimateEntities.Find(climate.Id);
-                    if (db2 != null)
+                    var dbClimate = db.MusicClimateEntities.Find(climate.Id);
+                    if (dbClimate != null)
                     {
-                        db.Entry(db2).CurrentValues.SetValues(climate);
+                        db.Entry(dbClimate).CurrentValues.SetValues(climate);
                     }
                     else
                     {
@@ -960,9 +956,9 @@ namespace Velverix.MediaSync.WpfClient40.Database
         {
             using (var db = new MediaSyncDbContext())
             {
-                var dbCountries = db.PlayDayEntities.OrderBy(x => x.DayOfWeek).ToList();
+                var dbPlayDays = db.PlayDayEntities.OrderBy(x => x.DayOfWeek).ToList();
 
-                if (dbCountries.Count != playDays.Count)
+                if (dbPlayDays.Count != playDays.Count)
                 {
                     return true;
                 }
@@ -972,7 +968,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
                 for (int i = 0; i < playDays.Count; i++)
                 {
                     var playDayJSON = orderedPlayDays.ElementAt(i);
-                    var playDayEntity = dbCountries.ElementAt(i);
+                    var playDayEntity = dbPlayDays.ElementAt(i);
                     if (!playDayJSON.IsEqual(playDayEntity))
                     {
                         return true;

@@ -1,5 +1,6 @@
 using Velverix.MediaSync.WpfClient40.Code;
 using Velverix.MediaSync.WpfClient40.Database;
+using Velverix.MediaSync.WpfClient40.Models;
 using log4net;
 using System.Diagnostics;
 using System.Reflection;
@@ -48,11 +49,11 @@ namespace Velverix.MediaSync.WpfClient40.Views
             listItems.Insert(0, new PlaylistEntity { Id = 0, Name = Localization.Favourite });
             listView.UnselectAll();
             listView.ItemsSource = listItems;
-            // The default is preselected only if its entry has Properties equal to 0. The index
+            // The default is preselected only if its entry is a normal playlist. The index
             // lookup then matches on Id alone, so a duplicate Id picks the first one.
-            PlaylistEntity f = listItems.Find(x => x.Id == Settings.Default.DefaultPlaylistId && x.Properties == 0);
+            PlaylistEntity defaultPlaylist = listItems.Find(x => x.Id == Settings.Default.DefaultPlaylistId && x.Properties == PlaylistJSON.NORMAL);
 
-            if(f != null)
+            if(defaultPlaylist != null)
             {
                 listView.SelectedIndex = listItems.FindIndex(x => x.Id == Settings.Default.DefaultPlaylistId);
             }
@@ -67,10 +68,10 @@ namespace Velverix.MediaSync.WpfClient40.Views
             {
                 Log.Debug("Selected " + listView.SelectedIndex);
                 long oldId = Settings.Default.DefaultPlaylistId;
-                PlaylistEntity p = listItems.Count > listView.SelectedIndex ? listItems[listView.SelectedIndex] : null;
-                if (p != null)
+                PlaylistEntity selectedPlaylist = listItems.Count > listView.SelectedIndex ? listItems[listView.SelectedIndex] : null;
+                if (selectedPlaylist != null)
                 {
-                    Settings.Default.DefaultPlaylistId = p.Id;
+                    Settings.Default.DefaultPlaylistId = selectedPlaylist.Id;
                 }
                 else
                 {
