@@ -35,23 +35,23 @@ namespace Velverix.MediaSync.WpfClient40.Code
 		/// <summary>
 		/// Both limits are in megabytes, compared with GetTotalFreeSpace, which also returns MB.
 		/// </summary>
-		private readonly long FREE_BYTES_LIMIT = 200; // Mb
+		private readonly long FREE_SPACE_LIMIT = 200; // Mb
 
 		private readonly long AVERAGE_FILE_SIZE = 25; // Mb
 
 		private SimpleCipher cipher; 
 
-		private UpdateManager context;
+		private UpdateManager updateManager;
 
-		public FileManager(UpdateManager context)
+		public FileManager(UpdateManager updateManager)
 		{
-			this.context = context;
+			this.updateManager = updateManager;
 			cipher = new SimpleCipher(); 
 		}
 
 		private bool DownloadMedia(MediaEntity media)
 		{
-			context.fileDownloading();
+			updateManager.FileDownloading();
 			Log.Debug("Downloading " + media.FileName);
 			if (!IsEnoughSpace())
 			{
@@ -65,7 +65,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
 			if(!string.IsNullOrEmpty(Settings.Default.ProxyServer) && !string.IsNullOrEmpty(Settings.Default.ProxyPort))
             {
-                System.Net.WebProxy proxy = new System.Net.WebProxy(Settings.Default.ProxyServer + ":" + Settings.Default.ProxyPort);
+                WebProxy proxy = new WebProxy(Settings.Default.ProxyServer + ":" + Settings.Default.ProxyPort);
                   webClient.Proxy = proxy;
             }
 
@@ -121,7 +121,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
 		/// </summary>
 		public int UpdateMediaFiles(List<MediaEntity> list, MainWindow mainWindow)
 		{
-			int msgDiff = 0;
+			int filesPresent = 0;
 			if(list != null)
 			{
 				if(!Directory.Exists(MediaPath))
@@ -146,13 +146,13 @@ namespace Velverix.MediaSync.WpfClient40.Code
 					}
 					if (files.Contains(fileName))
 					{
-						msgDiff++;
+						filesPresent++;
 					}
 				}
 
-				// temp holds the count already on disk, so the progress message counts only
-				// downloads: with 10 listed and 4 present it shows 1 of 6 up to 6 of 6.
-				int temp = msgDiff;
+				// alreadyPresent holds the count already on disk, so the progress message counts
+				// only downloads: with 10 listed and 4 present it shows 1 of 6 up to 6 of 6.
+				int alreadyPresent = filesPresent;
 				foreach (MediaEntity media in list)
 				{
 					String fileName = media.FileName;
@@ -163,24 +163,24 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
 					if (!files.Contains(fileName))
 					{
-						mainWindow.playerView.Message = String.Format(Localization.FileDownloadingProgress, msgDiff - temp + 1, list.Count - temp);
+						mainWindow.playerView.Message = String.Format(Localization.FileDownloadingProgress, filesPresent - alreadyPresent + 1, list.Count - alreadyPresent);
 						if (DownloadMedia(media))
 						{
 
-							msgDiff++;
+							filesPresent++;
 
 							// Stats are posted every fifth file present, counting the ones that
 							// were already on disk.
-							if (msgDiff % FILE_STATS_INTERVAL == 0)
+							if (filesPresent % FILE_STATS_INTERVAL == 0)
 							{
-								UpdateManager.PostFileStats(msgDiff);
+								UpdateManager.PostFileStats(filesPresent);
 							}
 							UpdateManager.FileDownloaded();
 						}
 					}
 				}
 			}
-			return msgDiff;
+			return filesPresent;
 		}
 
 		/// <summary>
@@ -225,13 +225,11 @@ namespace Velverix.MediaSync.WpfClient40.Code
 		public bool IsEnoughSpace()
 		{
 			// Free space is measured on the drive holding MediaPath, where the files are written.
-			string dir = MediaPath;
-
-			long available = GetTotalFreeSpace(dir);
+			long available = GetTotalFreeSpace(MediaPath);
 
 			// Needs at least 225 MB free: the 200 MB reserve plus one average 25 MB file. An
 			// unmatched drive returns -1 and fails this check.
-			return available >= (FREE_BYTES_LIMIT + AVERAGE_FILE_SIZE);
+			return available >= (FREE_SPACE_LIMIT + AVERAGE_FILE_SIZE);
 		}
 
 		private static bool IsInsideMediaPath(string filePath)

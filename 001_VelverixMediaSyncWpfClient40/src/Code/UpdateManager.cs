@@ -22,7 +22,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private readonly MainWindow mainWindow;
-        private bool showedDownloadBaloon;
+        private bool showedDownloadBalloon;
 
         public static readonly int UPDATE_TYPE = 2;
         private static SimpleCipher cipher = new SimpleCipher();
@@ -40,19 +40,17 @@ namespace Velverix.MediaSync.WpfClient40.Code
             // before this update changed the content.
             IsAnythingToPlayBeforeUpdate = DbAdapter.AnyVideoLayerToPlay() || DbAdapter.AnySlideshowLayerToPlay();
 
-            string token = null;
-            Update update;
             mainWindow.playerView.Message = Localization.Update;
 
             // Authorization may register a device id and refresh the token. It throws
             // UpdateException when credentials are missing or rejected, which aborts the whole
             // update.
-            token = Authorize();
+            string token = Authorize();
 
             // Likes queued while offline are sent before the update request.
             PostQueuedLikes(token);
 
-            update = GetUpdate(token);
+            Update update = GetUpdate(token);
 
             // Stamps the time of this successful update, encrypted. CheckValidity later throws
             // TIME_BACKWARDS if the clock reads earlier than this value, so it must be written
@@ -225,7 +223,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
                 // sorted first, so only membership and duplicate counts are compared, not order.
                 if(!refreshView)
                 {
-                    // Check if playlis is actually the same as default one
+                    // Check if playlist is actually the same as default one
                     List<long> currentDefaultPlaylistIds = DbAdapter.GetPlaylistFiles(update.Schedule.DefaultPlaylist).Select(x => x.FileId).ToList();
                     currentDefaultPlaylistIds.Sort();
                     PlaylistJSON newDefaultPlaylist = update.Playlists.FirstOrDefault(x => x.Id == update.Schedule.DefaultPlaylist);
@@ -364,7 +362,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
             if (downloadFiles)
             {
-                showedDownloadBaloon = false;
+                showedDownloadBalloon = false;
 
                 // Default playlist files come first so the music about to play is fetched
                 // earliest.
@@ -389,9 +387,9 @@ namespace Velverix.MediaSync.WpfClient40.Code
                 var imageMedias = DbAdapter.GetImageMediaEntitiesBy(imageIds);
 
 
-                int imageUpdated = fileManager.UpdateMediaFiles(imageMedias, mainWindow);
+                fileManager.UpdateMediaFiles(imageMedias, mainWindow);
 
-                int videoUpdated = fileManager.UpdateMediaFiles(videoMedias, mainWindow);
+                fileManager.UpdateMediaFiles(videoMedias, mainWindow);
 
                 mainWindow.playerView.Message = Localization.Update;
 
@@ -454,7 +452,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             string deviceId = cipher.Decrypt(Settings.Default.DeviceId);
             string pin = Settings.Default.Pin;
 
-            bool devideIdChanged = false;
+            bool deviceIdChanged = false;
 
             // Username and password are required in every case. A pin is needed only to register
             // when no device id is stored yet.
@@ -467,7 +465,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
                     throw new UpdateException(Localization.NoCredentials, UpdateExceptionCode.NO_CREDENTIALS);
 
                 deviceId = GetDeviceId(username, password, pin);
-                devideIdChanged = true;
+                deviceIdChanged = true;
             }
 
             string token = null;
@@ -486,7 +484,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             }
 
             // System info is sent once, right after a new device id is registered.
-            if (devideIdChanged)
+            if (deviceIdChanged)
             {
                 PostSystemInfo();
             }
@@ -632,8 +630,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
                 request.AddParameter("like", like);
                 request.AddParameter("token", token);
 
-                var response = client.Execute<OperationResult<DeviceResponse>>(request);
-
+                client.Execute<OperationResult<DeviceResponse>>(request);
             }
             catch
             {
@@ -670,7 +667,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             RestRequest request = new RestRequest("Playlist");
             request.AddParameter("playlistId", newId);
             request.AddParameter("token", token);
-            IRestResponse<OperationResult<DeviceResponse>> response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         public static void PostSpecialLayer(long id, bool accept)
@@ -680,7 +677,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             RestRequest request = new RestRequest("SpecialLayer\\" + id);
             request.AddParameter("accept", accept);
             request.AddParameter("token", token);
-            IRestResponse<OperationResult<DeviceResponse>> response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         public static void PostTutorialMessage(long id)
@@ -689,7 +686,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             RestClient client = GetRestClient();
             RestRequest request = new RestRequest("TutorialMessage\\" + id);
             request.AddParameter("token", token);
-            IRestResponse<OperationResult<DeviceResponse>> response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         public static void PostFileStats(int filesDownloaded)
@@ -699,7 +696,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             RestRequest request = new RestRequest("FileStats");
             request.AddParameter("token", token);
             request.AddParameter("filesDownloaded", filesDownloaded);
-            IRestResponse<OperationResult<DeviceResponse>> response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         public async Task TestConnection()
@@ -727,7 +724,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             RestRequest request = new RestRequest("Playlist");
             request.AddParameter("playlistId", playlistId);
             request.AddParameter("token", token);
-            IRestResponse<OperationResult<DeviceResponse>> response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         public static void PostLogs(string token)
@@ -748,7 +745,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             RestClient client = GetRestClient();
             RestRequest request = new RestRequest("Log?token=" + token, Method.POST);
             request.AddFile("file", fileData, guid.ToString(), "application/octet-stream");
-            var response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         public static void PostSystemInfo()
@@ -770,7 +767,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
             request.AddBody(systemInfo);
 
-            var response = client.Execute<OperationResult<DeviceResponse>>(request);
+            client.Execute<OperationResult<DeviceResponse>>(request);
         }
 
         #endregion
@@ -860,12 +857,12 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
         #region NOTIFICATIONS
 
-        public void fileDownloading()
+        public void FileDownloading()
         {
             // Shows the balloon once per download run. DoWork resets the flag before downloading.
-            if (!showedDownloadBaloon)
+            if (!showedDownloadBalloon)
             {
-                showedDownloadBaloon = true;
+                showedDownloadBalloon = true;
                 mainWindow.mediaSyncNotifyIcon.ShowBalloonTip(Localization.DownloadingFiles, Localization.Update, BalloonIcon.Info);
             }
         }
