@@ -33,7 +33,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
         private DoubleAnimation _doubleAnimation;
         private List<RssLayerEntity> _messages;
         private List<Media> _files;
-        private Queue<Media> _filesStack = new Queue<Media>();
+        private Queue<Media> _filesQueue = new Queue<Media>();
         private List<Media> _slideshowsEntitiesToRepeatOnInterval =
             new List<Media>();
         private List<Media> _videoEntitiesToRepeatOnInterval;
@@ -202,12 +202,12 @@ namespace Velverix.MediaSync.WpfClient40.Views
         {
             // Only videos with an Order join the looped list. Videos with a MinutesInterval are
             // also put on the interval list below, so one video can appear in both.
-            var slideshowsEntityItems = DbAdapter.GetVideoLayerEntities()
+            var videoEntityItems = DbAdapter.GetVideoLayerEntities()
                 .Where(x => x.Order != null).OrderBy(x => x.Order);
             var slideshowsItems = DbAdapter.GetSlideshowsLayerEntities()
                 .Where(x => x.MinutesInterval != null || x.Order != null).OrderBy(x => x.Order);
 
-            var slideshows = slideshowsEntityItems.Select(x =>
+            var videos = videoEntityItems.Select(x =>
                 new Media()
                 {
                     Url = Path.Combine(FileManager.MediaPath, x.MediaEntity.FileName) + Path.GetExtension(x.MediaEntity.OriginalName),
@@ -248,7 +248,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
             }
 
             // Videos and ordered slides are merged and sorted by Order.
-            _files = slideshows.Union(slides).OrderBy(x => x.Order).ToList();
+            _files = videos.Union(slides).OrderBy(x => x.Order).ToList();
 
             _videoEntitiesToRepeatOnInterval = DbAdapter.GetVideoLayerEntities()
                 .Where(x => x.MinutesInterval != null).Select(x => new Media()
@@ -307,35 +307,35 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
         private void MinuteElapsed()
         {
-            int? minutesReminder;
+            int? minutesRemainder;
 
             foreach (var video in _videoEntitiesToRepeatOnInterval)
             {
                 // `MinutesInterval` is nullable, so a null interval gives a null remainder and the
                 // item is never queued. Example: with an interval of 15, minutes 15, 30 and 45
                 // give 0 and queue the video.
-                minutesReminder = _minutes % video.MinutesInterval;
+                minutesRemainder = _minutes % video.MinutesInterval;
 
-                if (minutesReminder == 0)
+                if (minutesRemainder == 0)
                 {
                     // Matching on Id and file keeps at most one pending copy of each item in the
                     // queue, even if its interval comes round again before it plays.
-                    if (!_filesStack.Any(x => x.Id == video.Id && x.Url == video.Url))
+                    if (!_filesQueue.Any(x => x.Id == video.Id && x.Url == video.Url))
                     {
-                        _filesStack.Enqueue(video);
+                        _filesQueue.Enqueue(video);
                     }
                 }
             }
 
             foreach (var slideshow in _slideshowsEntitiesToRepeatOnInterval)
             {
-                minutesReminder = _minutes % slideshow.MinutesInterval;
+                minutesRemainder = _minutes % slideshow.MinutesInterval;
 
-                if (minutesReminder == 0)
+                if (minutesRemainder == 0)
                 {
-                    if (!_filesStack.Any(x => x.Id == slideshow.Id && x.Url == slideshow.Url))
+                    if (!_filesQueue.Any(x => x.Id == slideshow.Id && x.Url == slideshow.Url))
                     {
-                        _filesStack.Enqueue(slideshow);
+                        _filesQueue.Enqueue(slideshow);
                     }
                 }
             }
@@ -441,12 +441,12 @@ namespace Velverix.MediaSync.WpfClient40.Views
             // Queued interval items always play before the next list item. The timer and stopwatch
             // are stopped here so no minutes are counted while they play. Returning leaves
             // `_mediaIndex` unchanged, so the list carries on where it stopped.
-            while (_filesStack.Any())
+            while (_filesQueue.Any())
             {
                 _timer.Stop();
                 _stopWatch.Stop();
 
-                var media = _filesStack.Dequeue();
+                var media = _filesQueue.Dequeue();
 
                 // check if exuits
                 if (File.Exists(media.Url))
@@ -507,22 +507,22 @@ namespace Velverix.MediaSync.WpfClient40.Views
                 // x pixels down to zero level
                 int fromPixel = (int)ActualWidth;
                 // y pixels left till next message starts
-                var namelen = MeasureStringWidth();
-                var delta = fromPixel + namelen;
+                var textWidth = MeasureStringWidth();
+                var delta = fromPixel + textWidth;
                 // speed
-                var pixPerSec = _messages[_msgIndex].Speed * 0.02;
+                var speedFactor = _messages[_msgIndex].Speed * 0.02;
                 // Pixels per second is Speed × 0.02 × 1366. The text travels from the right edge
                 // until its own width has left the left edge. Example: Speed 10 gives 273.2 px/s;
                 // a 1366 px window with 500 px of text gives 1866 / 273.2 ≈ 6.8 s.
-                var sf = 1366 * pixPerSec;
+                var pixelsPerSecond = 1366 * speedFactor;
 
-                var duration = delta / sf;
+                var duration = delta / pixelsPerSecond;
                 // The index moves past the current message only after its speed is read.
                 // `SetNextMarquee` wraps it to 0 at the end.
                 _msgIndex++;
 
                 _doubleAnimation.From = fromPixel;
-                _doubleAnimation.To = -namelen;
+                _doubleAnimation.To = -textWidth;
                 _doubleAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
 
                 _marqueeStarted = true;

@@ -70,7 +70,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
             // The slider runs 0 to 10 and the manager's volume is that value divided by 10, e.g. a
             // volume of 0.7 shows as 7.
             volumeBar.Value = VolumeManager.Instance.Volume * 10;
-            VolumeManager.Instance.Changed += Instance_Changed;
+            VolumeManager.Instance.Changed += VolumeManager_Changed;
 
             // Puts every label and button into the stopped state before anything has played.
             ClearMediaPlayer();
@@ -101,10 +101,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
         private void progressTimer_Tick(object sender, EventArgs e)
         {
-
-            MediaPlayerService.MediaProgress m = mediaPlayerService.GetProgress();
-            HandleProgress(m);
-
+            HandleProgress(mediaPlayerService.GetProgress());
         }
 
         private void HandleProgress(MediaPlayerService.MediaProgress progress)
@@ -132,7 +129,6 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
                     TimeSpan currentTime = new TimeSpan(0, 0, progress.Position);
                     TimeSpan totalTime = new TimeSpan(0, 0, progress.MaxPosition);
-                    currentTime.ToString();
                     // The mm:ss format shows only the minute part, so a track of 1 h 2 min 5 s
                     // shows as 02:05.
                     seekBarCurrentTime.Text = currentTime.ToString(@"mm\:ss");
@@ -508,7 +504,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
             isVolumeDragging = true;
         }
 
-        private void Instance_Changed(object sender, VolumeEventArgs e)
+        private void VolumeManager_Changed(object sender, VolumeEventArgs e)
         {
             if (!isVolumeDragging)
             {
