@@ -65,17 +65,17 @@ namespace Velverix.MediaSync.WpfClient40 {
         }
 
         private void settingsBarButton_Click(object sender, RoutedEventArgs e) {
-            ToggleFlayout(settingsFlyout);
+            ToggleFlyout(settingsFlyout);
         }
 
         private void aboutBarButton_Click(object sender, RoutedEventArgs e) {
             GodMode.Instance.ResetClicks();
-            ToggleFlayout(aboutFlyout);
+            ToggleFlyout(aboutFlyout);
         }
 
         private void playlistBarButton_Click(object sender, RoutedEventArgs e) {
             if (!Settings.Default.BlockPlaylistChange && !playerView.IsMediaPlayerPlaying()) {
-                ToggleFlayout(playlistFlyout);
+                ToggleFlyout(playlistFlyout);
             }
         }
 
@@ -86,7 +86,7 @@ namespace Velverix.MediaSync.WpfClient40 {
                 isFiltrationBlocked = playlist.FiltrationBlocked != 0;
             }
             if (!Settings.Default.BlockPlaylistChange && !isFiltrationBlocked && !playerView.IsMediaPlayerPlaying()) {
-                ToggleFlayout(filterFlyout);
+                ToggleFlyout(filterFlyout);
             }
         }
 
@@ -94,21 +94,21 @@ namespace Velverix.MediaSync.WpfClient40 {
         #region Methods
 
         /// <summary>
-        /// Closes or opens a given Flayout and closes all other Flayouts
+        /// Closes or opens a given Flyout and closes all other Flyouts
         /// </summary>
         /// <param name="flyout"></param>
-        private void ToggleFlayout(Flyout flyout) {
+        private void ToggleFlyout(Flyout flyout) {
             var wasOpen = flyout.IsOpen;
-            CloseAllFlayouts();
+            CloseAllFlyouts();
             if (!wasOpen) {
                 flyout.IsOpen = true;
             }
         }
 
         /// <summary>
-        /// Closes all Flayouts
+        /// Closes all Flyouts
         /// </summary>
-        private void CloseAllFlayouts() {
+        private void CloseAllFlyouts() {
             playlistFlyout.IsOpen = false;
             filterFlyout.IsOpen = false;
             settingsFlyout.IsOpen = false;
@@ -151,7 +151,6 @@ namespace Velverix.MediaSync.WpfClient40 {
                     return true;
                 } catch (Exception) {
                     return false;
-                } finally {
                 }
         }
 
@@ -168,7 +167,6 @@ namespace Velverix.MediaSync.WpfClient40 {
 
                 #region Special Layers
 
-                settings = new MetroDialogSettings();
                 settings.AffirmativeButtonText = Localization.Yes;
                 settings.NegativeButtonText = Localization.No;
                 settings.FirstAuxiliaryButtonText = Localization.Cancel;
@@ -305,7 +303,7 @@ namespace Velverix.MediaSync.WpfClient40 {
 
         public async void DownloadUpdate(string path) {
             using (WebClient client = new WebClient()) {                
-                var token = MediaSync.WpfClient40.Properties.Settings.Default.Token;
+                var token = Settings.Default.Token;
                 string url = Version.VersionInfo.HostUrl + "/Apk?token=" + token + "&&updateType=" + UpdateManager.UPDATE_TYPE;                
                 playerView.Message = Localization.AppUpdateDownloading;
                 try {
