@@ -78,10 +78,10 @@ namespace Velverix.MediaSync.WpfClient40
             var info = "";
             try
             {
-                ManagementObjectSearcher myOperationSystemObject = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                ManagementObjectCollection information = myOperationSystemObject.Get();
-                var o = (from ManagementObject x in information select x.GetPropertyValue("Caption")).FirstOrDefault();
-                var systemName = o != null ? o.ToString() : "Unknown";
+                ManagementObjectSearcher operatingSystemSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+                ManagementObjectCollection information = operatingSystemSearcher.Get();
+                var caption = (from ManagementObject x in information select x.GetPropertyValue("Caption")).FirstOrDefault();
+                var systemName = caption != null ? caption.ToString() : "Unknown";
                 info = info + systemName;
             }
             catch

@@ -94,8 +94,8 @@ namespace MediaSync.Tests
                     Assert.False(DbAdapter.CheckSchedule(NewSchedule(new List<long> { 1, 2 }, 45)));
 
                     var layers = new List<MediaLayerEntity> { new MediaLayerEntity { Id = 1 }, new MediaLayerEntity { Id = 2 } };
-                    Assert.True(layers.Changed(new List<MediaLayerEntity> { new MediaLayerEntity { Id = 2 }, new MediaLayerEntity { Id = 1 } }));
-                    Assert.False(layers.Changed(new List<MediaLayerEntity> { new MediaLayerEntity { Id = 1 } }));
+                    Assert.True(layers.SameIds(new List<MediaLayerEntity> { new MediaLayerEntity { Id = 2 }, new MediaLayerEntity { Id = 1 } }));
+                    Assert.False(layers.SameIds(new List<MediaLayerEntity> { new MediaLayerEntity { Id = 1 } }));
                 }
             }
             finally

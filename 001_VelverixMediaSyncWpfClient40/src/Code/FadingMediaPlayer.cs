@@ -416,8 +416,8 @@ namespace Velverix.MediaSync.WpfClient40.Code
                     // Keeps seeks out of the final fade zone so ReachingEnd still fires in time;
                     // assuming durations are in seconds, 180 with a 10 s margin gives a limit of
                     // 170, and short tracks go to 0.
-                    int seekPosBarier = Math.Max(duration - (StopCountingInterval + 12 * PlaylistManager.clockDelay) / 1000, 0);
-                    current.SeekTo(Math.Min(position, seekPosBarier));
+                    int seekPositionLimit = Math.Max(duration - (StopCountingInterval + 12 * PlaylistManager.clockDelay) / 1000, 0);
+                    current.SeekTo(Math.Min(position, seekPositionLimit));
                 }
             }
         }

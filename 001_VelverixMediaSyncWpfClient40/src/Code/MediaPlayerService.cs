@@ -1,4 +1,3 @@
-using Velverix.MediaSync.WpfClient40.Code;
 using Velverix.MediaSync.WpfClient40.Database;
 using Velverix.MediaSync.WpfClient40.Models;
 using Velverix.MediaSync.WpfClient40.Properties;
@@ -194,7 +193,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
             // A playlist with FiltrationBlocked set is always played unfiltered.
             if (filtersOn && (climateFilterOn || typeFilterOn) && currentPlaylist != null && currentPlaylist.FiltrationBlocked == 0 )
             {
-                List<MediaEntity> secondaryMainPlaylist = new List<MediaEntity>();
+                List<MediaEntity> filteredPlaylist = new List<MediaEntity>();
                 foreach (MediaEntity media in mainPlaylist)
                 {
                     bool inPlaylist = true;
@@ -208,10 +207,10 @@ namespace Velverix.MediaSync.WpfClient40.Code
                     }
                     if (inPlaylist)
                     {
-                        secondaryMainPlaylist.Add(media);
+                        filteredPlaylist.Add(media);
                     }
                 }
-                return secondaryMainPlaylist;
+                return filteredPlaylist;
             }
 
             return mainPlaylist;
@@ -226,9 +225,8 @@ namespace Velverix.MediaSync.WpfClient40.Code
                 // Messages show their own original name in place of the playlist name.
                 if (media.MediaType == MediaType.MESSAGE)
                 {
-                    string name = media.OriginalName;
                     progress = new MediaProgress(fadingMediaPlayer.GetCurrentPosition(), fadingMediaPlayer.GetDuration(), media,
-                    name, IsMuted());
+                    media.OriginalName, IsMuted());
                 }
                 else
                 {

@@ -63,7 +63,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
         /// </summary>
         public static long GetJavaTime(this DateTime date)
         {
-            return (long) ((date.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc))
+            return (long) ((date.ToUniversalTime() - UnixEpoch)
                 .TotalMilliseconds);
         }
 
@@ -177,18 +177,18 @@ namespace Velverix.MediaSync.WpfClient40.Code
         }
 
         /// <summary>
-        /// Compares the layer Ids in any order. Returns true when nothing changed.
+        /// Compares the layer Ids in any order. Returns true when both lists hold the same Ids.
         /// </summary>
-        public static bool Changed(this List<MediaLayerEntity> list, List<MediaLayerEntity> other)
+        public static bool SameIds(this List<MediaLayerEntity> list, List<MediaLayerEntity> other)
         {
-            var items1 = list.Select(it => it.Id).ToList();
+            var ids = list.Select(it => it.Id).ToList();
 
-            var items2 = other.Select(it => it.Id).ToList();
+            var otherIds = other.Select(it => it.Id).ToList();
 
-            items1.Sort();
-            items2.Sort();
+            ids.Sort();
+            otherIds.Sort();
 
-            return items1.SameItemsSameOrder(items2);
+            return ids.SameItemsSameOrder(otherIds);
         }
 
         public static string GetMd5Hash(this byte[] bytes)

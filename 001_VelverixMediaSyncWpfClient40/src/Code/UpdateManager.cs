@@ -242,7 +242,7 @@ namespace Velverix.MediaSync.WpfClient40.Code
 
                 if(update.Schedule.VolumeLayer != null)
                 {
-                    List<VolumeLayerEntity> newVolumeLayers = update.Schedule.GetVolumeLayerEntity();
+                    List<VolumeLayerEntity> newVolumeLayers = update.Schedule.GetVolumeLayerEntities();
 
                     if (DbAdapter.DidVolumeLayersChanged(newVolumeLayers))
                     {

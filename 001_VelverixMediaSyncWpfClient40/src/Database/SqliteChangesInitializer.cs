@@ -7,6 +7,7 @@ using System.Linq;
 using Velverix.MediaSync.WpfClient40.Properties;
 using System.Reflection;
 using Velverix.MediaSync.WpfClient40.Utility;
+using WpfClientDB.Entities;
 
 namespace Velverix.MediaSync.WpfClient40.Database
 {
@@ -34,7 +35,7 @@ namespace Velverix.MediaSync.WpfClient40.Database
         {
             string databasePath = GetDatabasePathFromContext();
             bool databaseExists = File.Exists(databasePath);
-            long oldVersion = 0;
+            long version = 0;
 
             // A missing file only needs its folder created; the first migration is expected to
             // create the schema, starting from version 0.
@@ -48,45 +49,44 @@ namespace Velverix.MediaSync.WpfClient40.Database
                 // Assumes the last row returned is the highest version. An empty table, left by a
                 // stop before the first history row was saved, starts again from version 0; the
                 // scripts skip the tables and indexes that already exist.
-                WpfClientDB.Entities.SchemaInfoEntity entity = GetLastHistoryRecord();
-                oldVersion = entity != null ? entity.Version : 0;
+                SchemaInfoEntity entity = GetLastHistoryRecord();
+                version = entity != null ? entity.Version : 0;
             }
 
-            long newVersion = oldVersion;
+            long startVersion = version;
 
             // Example: stored version 2 with four scripts runs migration_3 and migration_4,
             // recording versions 3 and 4 after each.
-            while (oldVersion < migrations.Length)
+            while (version < migrations.Length)
             {
-                context.Database.ExecuteSqlCommand(migrations[oldVersion++], new object[0]);
+                context.Database.ExecuteSqlCommand(migrations[version++], new object[0]);
                 // Recording after every script means a failure midway leaves the history at the
                 // last script that succeeded.
-                AddToHistory(oldVersion);
+                AddToHistory(version);
             }
 
-            // newVersion holds the starting version here, so this logs only when at least one
-            // script ran.
-            if (oldVersion != newVersion)
+            // Logs only when at least one script ran.
+            if (version != startVersion)
             {
-                Log.Info("Migrating database from " + newVersion + " to " + oldVersion);
+                Log.Info("Migrating database from " + startVersion + " to " + version);
             }
         }
 
         private void AddToHistory(long version)
         {
-            WpfClientDB.Entities.SchemaInfoEntity info = new WpfClientDB.Entities.SchemaInfoEntity();
+            SchemaInfoEntity info = new SchemaInfoEntity();
             // The version doubles as the key, so recording the same version twice fails on save.
             info.Id = version;
             info.CreateDate = DateTime.Now;
             info.Version = version;
-            context.Set<WpfClientDB.Entities.SchemaInfoEntity>().Add(info);
+            context.Set<SchemaInfoEntity>().Add(info);
             context.SaveChanges();
         }
 
-        private WpfClientDB.Entities.SchemaInfoEntity GetLastHistoryRecord()
+        private SchemaInfoEntity GetLastHistoryRecord()
         {
-            var query = context.Set<WpfClientDB.Entities.SchemaInfoEntity>().AsNoTracking();
-            var records = ((System.Collections.IEnumerable)query).Cast<WpfClientDB.Entities.SchemaInfoEntity>();
+            var query = context.Set<SchemaInfoEntity>().AsNoTracking();
+            var records = query.AsEnumerable();
             return records.LastOrDefault();
         }
 

@@ -36,17 +36,16 @@ namespace Velverix.MediaSync.WpfClient40.Models
         /// Flattens the levels of every volume layer into one list, in layer order. An empty
         /// VolumeLayer gives an empty list, and a null one throws.
         /// </summary>
-        public List<VolumeLayerEntity> GetVolumeLayerEntity()
+        public List<VolumeLayerEntity> GetVolumeLayerEntities()
         {
-            List<VolumeLayerEntity> r = new List<VolumeLayerEntity>();
+            List<VolumeLayerEntity> volumeLayers = new List<VolumeLayerEntity>();
 
-            foreach (var v in VolumeLayer)
+            foreach (var volumeLayer in VolumeLayer)
             {
-                var list = v.GetVolumeLevels();
-                r.AddRange(list);
+                volumeLayers.AddRange(volumeLayer.GetVolumeLevels());
             }
 
-            return r;
+            return volumeLayers;
         }
     }
 }

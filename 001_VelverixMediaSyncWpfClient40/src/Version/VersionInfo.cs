@@ -46,9 +46,9 @@ namespace Velverix.MediaSync.WpfClient40.Version
 
         private static string GetVersion(bool addRevision)
         {
-            Assembly appassemb = Assembly.GetExecutingAssembly();
-            var appfvi = FileVersionInfo.GetVersionInfo(appassemb.Location);
-            string version = appfvi.FileVersion;
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            var fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
+            string version = fileVersionInfo.FileVersion;
 
             version = version.Remove(version.LastIndexOf('.'));
             version = version.Remove(version.LastIndexOf('.'));

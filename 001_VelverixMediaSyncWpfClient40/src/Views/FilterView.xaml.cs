@@ -55,7 +55,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
             for (int i = 1, id = 1; i <= Settings.Default.PrefFilterClimateMultiList; i *= 2, id++)
                 if ((Settings.Default.PrefFilterClimateMultiList & i) != 0)
                 {
-                    WpfClientDB.Entities.MusicClimateEntity mce = musicClimates.FirstOrDefault(x => x.Id == id);
+                    MusicClimateEntity mce = musicClimates.FirstOrDefault(x => x.Id == id);
                     climateListBox.SelectedItems.Add(mce);
                 }
             climateListBox.SelectionChanged += new SelectionChangedEventHandler(climateListBox_SelectionChanged);
@@ -82,8 +82,8 @@ namespace Velverix.MediaSync.WpfClient40.Views
             {
                 // Id 1 maps to bit 1 and Id 3 maps to bit 4, so selecting both gives 5. Using +=
                 // relies on each selected Id being distinct.
-                int dec = 1 << ((int)mce.Id - 1);
-                mask += dec;
+                int bit = 1 << ((int)mce.Id - 1);
+                mask += bit;
             }
             Settings.Default.PrefFilterClimateMultiList = mask;
             Settings.Default.Save();

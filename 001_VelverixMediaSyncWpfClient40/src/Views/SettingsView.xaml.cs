@@ -38,7 +38,6 @@ namespace Velverix.MediaSync.WpfClient40.Views
             textBoxServer.Text = Settings.Default.ProxyServer;
             textBoxPort.Text = Settings.Default.ProxyPort;
 
-            MainWindow mainWindow = (MainWindow) Application.Current.MainWindow;
             // UpdateDeviceId goes through the Dispatcher because this event may be raised off the
             // UI thread.
             UpdateManager.UpdateCompleted += (sender, e) => UpdateDeviceId();

@@ -1,4 +1,3 @@
-using Velverix.MediaSync.WpfClient40.Code.Timers;
 using System.Collections.Generic;
 using System.Timers;
 

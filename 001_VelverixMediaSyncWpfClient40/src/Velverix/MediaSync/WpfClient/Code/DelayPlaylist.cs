@@ -32,8 +32,8 @@ namespace Velverix.MediaSync.WpfClient.Code
         /// </summary>
         public MediaEntity NextTrack()
         {
-            bool CanReadMessage = this.ValidateDate();
-            if (CanReadMessage)
+            bool canReadMessage = this.ValidateDate();
+            if (canReadMessage)
             {
                 return MediaEntity;
             }

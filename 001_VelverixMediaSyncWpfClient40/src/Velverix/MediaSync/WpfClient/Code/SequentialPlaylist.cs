@@ -78,9 +78,9 @@ namespace Velverix.MediaSync.WpfClient.Code
         {
             // A playlist built from a message checks the original layer's schedule instead of the
             // copied fields.
-            bool CanReadMessage = MessageLayer != null ? MessageLayer.ValidateDate() :  this.ValidateDate();
+            bool canReadMessage = MessageLayer != null ? MessageLayer.ValidateDate() :  this.ValidateDate();
 
-            if (CanReadMessage)
+            if (canReadMessage)
             {
                 // Each entry is tried at most once per call, so missing files are skipped without
                 // looping forever. With an empty list, or when every file is missing, this returns
