@@ -239,7 +239,7 @@ namespace Velverix.MediaSync.WpfClient40 {
 
                 #endregion Update App
 
-                playerView.updateVideo();
+                playerView.UpdateVideo();
             }));
         }
 

@@ -214,11 +214,11 @@ namespace Velverix.MediaSync.WpfClient40.Code
                 // is passed to the listener as an error.
                 if (ex.ErrorException.Message == MEDIA_FILE_EXCEPTION && failedToPlayMedias < FAILED_MEDIA_COUNT)
                 {
-                    int posFailedMediaCount = ++failedToPlayMedias;
+                    int failedMediaCount = ++failedToPlayMedias;
                     mp_Completed(sender, e);
                     // mp_Completed reset the counter to zero, so the incremented value is put back
                     // to keep counting consecutive failures.
-                    failedToPlayMedias = posFailedMediaCount;
+                    failedToPlayMedias = failedMediaCount;
                     return;
                 }
             }

@@ -1026,9 +1026,9 @@ namespace Velverix.MediaSync.WpfClient40.Database
 
                 for (int i = 0; i < orderedVolumeLayers.Count; i++)
                 {
-                    var volumeLayer1 = orderedVolumeLayers[i];
-                    var volumeLayer2 = dbVolumeLayers[i];
-                    if (volumeLayer1.DayOfWeek != volumeLayer2.DayOfWeek || volumeLayer1.StartTime != volumeLayer2.StartTime || volumeLayer1.Volume != volumeLayer2.Volume)
+                    var volumeLayer = orderedVolumeLayers[i];
+                    var dbVolumeLayer = dbVolumeLayers[i];
+                    if (volumeLayer.DayOfWeek != dbVolumeLayer.DayOfWeek || volumeLayer.StartTime != dbVolumeLayer.StartTime || volumeLayer.Volume != dbVolumeLayer.Volume)
                     {
                         return true;
                     }

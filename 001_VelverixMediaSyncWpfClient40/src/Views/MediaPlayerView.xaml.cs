@@ -113,15 +113,15 @@ namespace Velverix.MediaSync.WpfClient40.Views
                 // the first message.
                 var currentMessageEntity = _messages.FirstOrDefault(x => x.Text == currentMessageText);
 
-                var index = -1;
+                var messageIndex = -1;
 
                 if (currentMessageEntity != null)
                 {
-                    index = _messages.IndexOf(currentMessageEntity);
+                    messageIndex = _messages.IndexOf(currentMessageEntity);
                 }
 
-                _msgIndex = index != -1
-                    ? index + 1
+                _msgIndex = messageIndex != -1
+                    ? messageIndex + 1
                     : 0;
                 #endregion
             }
@@ -153,16 +153,16 @@ namespace Velverix.MediaSync.WpfClient40.Views
             // set new list index
             var currentMediaEntity = _files.FirstOrDefault(x => x.Url == currentMediaUrl);
 
-            var index2 = -1;
+            var mediaIndex = -1;
 
             if (_files.Any(x => x.Url == currentMediaUrl))
             {
-                index2 = _files.IndexOf(currentMediaEntity);
+                mediaIndex = _files.IndexOf(currentMediaEntity);
             }
             
             // the list has just have gotten smaller so check the index
-            _mediaIndex = index2 != -1
-                ? index2 + 1
+            _mediaIndex = mediaIndex != -1
+                ? mediaIndex + 1
                 : 0;
 
 

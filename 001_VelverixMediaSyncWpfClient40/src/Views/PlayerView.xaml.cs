@@ -81,11 +81,11 @@ namespace Velverix.MediaSync.WpfClient40.Views
 
         private void UpdateManager_VideoMediaDownloaded(object sender, EventArgs e)
         {
-            // Queued, not waited for: updateVideo may open the modal video window, and the
+            // Queued, not waited for: UpdateVideo may open the modal video window, and the
             // update thread that raised this must go on meanwhile.
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                updateVideo();
+                UpdateVideo();
             });            
         }
 
@@ -95,7 +95,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
             // layer to play and at least one of its files is on disk.
             if (AnyVideoMediaToPlay() && AnyVideoMediaFileExists())
             {
-                startVideo();
+                StartVideo();
             }
         }
 
@@ -371,10 +371,10 @@ namespace Velverix.MediaSync.WpfClient40.Views
         private void buttonVideo_Click(object sender, RoutedEventArgs e)
         {
             Log.Debug("Pressed video button");
-            startVideo();
+            StartVideo();
         }
 
-        private void startVideo()
+        private void StartVideo()
         {
             MediaPlayer.Windows.WindowsMediaPlayer mediaPlayer = new MediaPlayer.Windows.WindowsMediaPlayer();
             MediaPlayer.Windows.WindowsDisplayViewModel mediaDisplayViewModel = new MediaPlayer.Windows.WindowsDisplayViewModel(mediaPlayer);
@@ -392,7 +392,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
             _mediaPlayerView = null;
         }
 
-        public void updateVideo()
+        public void UpdateVideo()
         {
             if (AnyVideoMediaToPlay() && AnyVideoMediaFileExists())
             {
@@ -406,7 +406,7 @@ namespace Velverix.MediaSync.WpfClient40.Views
                     // it; the button is enabled either way.
                     if (!UpdateManager.IsAnythingToPlayBeforeUpdate)
                     {
-                        startVideo();
+                        StartVideo();
                     }
                 }
                 buttonVideo.IsEnabled = true;

@@ -6,15 +6,18 @@ namespace WpfClientDB.Entities
     public class LikeQueueEntity
     {
         /// <summary>
-        /// id of the file
+        /// Queue order: likes are sent and removed up to an Id.
         /// </summary>
         public Int64 Id { get; set; }
 
         /// <summary>
-        /// Required makes validation reject a queued entry with a null file name before saving.
+        /// 1 for a like, 0 for a dislike.
         /// </summary>
         public Int64 Type { get; set; }
 
+        /// <summary>
+        /// Required makes validation reject a queued entry with a null file name before saving.
+        /// </summary>
         [Required]
         public String FileName { get; set; }
     }
